@@ -15,7 +15,7 @@ class Program
             ProcessCommands(SimaticClsid);
         });
         // The apartment state must be set before Start; setting it on a running thread throws.
-        staThread.SetApartmentState(ApartmentState.STA);
+        staThread.TrySetApartmentState(ApartmentState.STA);
         staThread.Start();
         // Main returns only after standard input closes or quit exits the process.
         staThread.Join();
