@@ -42,15 +42,15 @@ public static class Step7ComExporter
             var ensureCmd = JsonSerializer.Serialize(new
             {
                 id = 1,
-                action = "ensureProject",
-                args = new { projectName, s7pPath = s7pPath ?? "" }
+                method = "ensureProject",
+                @params = new { projectName, s7pPath = s7pPath ?? "" }
             });
 
             var generateCmd = JsonSerializer.Serialize(new
             {
                 id = 2,
-                action = "generate",
-                args = new { projectName, programLogPath, blockName }
+                method = "generate",
+                @params = new { project = projectName, program = programLogPath, block = blockName }
             });
 
             var responseLine = ComHelperProcess.RunComHelperMulti(comHelperExe, ensureCmd, generateCmd);
@@ -76,8 +76,8 @@ public static class Step7ComExporter
             if (resultEl.TryGetProperty("success", out var success) && success.GetBoolean())
             {
                 var source = resultEl.GetProperty("source").GetString();
-                // "Step7COM" is used when the helper reports no strategy.
-                var strategy = resultEl.TryGetProperty("strategy", out var strat) ? strat.GetString() : "Step7COM";
+                // "Step7COM" is used when the helper reports no method.
+                var strategy = resultEl.TryGetProperty("method", out var strat) ? strat.GetString() : "Step7COM";
                 return (source, null, strategy);
             }
 
@@ -107,8 +107,8 @@ public static class Step7ComExporter
             var command = JsonSerializer.Serialize(new
             {
                 id = 1,
-                action = "generateAll",
-                args = new { projectName, programLogPath }
+                method = "generateAll",
+                @params = new { project = projectName, program = programLogPath }
             });
 
             var responseLine = ComHelperProcess.RunComHelper(comHelperExe, command);
@@ -152,15 +152,15 @@ public static class Step7ComExporter
             var ensureCmd = JsonSerializer.Serialize(new
             {
                 id = 1,
-                action = "ensureProject",
-                args = new { projectName, s7pPath = s7pPath ?? "" }
+                method = "ensureProject",
+                @params = new { projectName, s7pPath = s7pPath ?? "" }
             });
 
             var batchCmd = JsonSerializer.Serialize(new
             {
                 id = 2,
-                action = "generateBatch",
-                args = new { projectName, programLogPath, blockNames }
+                method = "generateBatch",
+                @params = new { project = projectName, program = programLogPath, blocks = blockNames }
             });
 
             // progressCallback is passed through unchanged and may be null.
@@ -190,7 +190,7 @@ public static class Step7ComExporter
                 var sources = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var blockEl in blocksEl.EnumerateArray())
                 {
-                    var blockName = blockEl.TryGetProperty("block", out var bn) ? bn.GetString() : null;
+                    var blockName = blockEl.TryGetProperty("name", out var bn) ? bn.GetString() : null;
                     var blockSuccess = blockEl.TryGetProperty("success", out var bs) && bs.GetBoolean();
                     var blockSource = blockEl.TryGetProperty("source", out var src) ? src.GetString() : null;
                     // Blocks lacking a name, success or source are dropped. The dictionary can be

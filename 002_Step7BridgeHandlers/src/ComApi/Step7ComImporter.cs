@@ -37,8 +37,8 @@ public static class Step7ComImporter
             var command = JsonSerializer.Serialize(new
             {
                 id = 1,
-                action = "ensureProject",
-                args = new { projectName, s7pPath = s7pPath ?? "" }
+                method = "ensureProject",
+                @params = new { projectName, s7pPath = s7pPath ?? "" }
             });
 
             var responseLine = ComHelperProcess.RunComHelper(comHelperExe, command);
@@ -111,16 +111,16 @@ public static class Step7ComImporter
             var ensureCmd = JsonSerializer.Serialize(new
             {
                 id = 1,
-                action = "ensureProject",
-                args = new { projectName, s7pPath = s7pPath ?? "" }
+                method = "ensureProject",
+                @params = new { projectName, s7pPath = s7pPath ?? "" }
             });
 
             // s7pPath goes into both commands, so the import step receives the project file too.
             var importCmd = JsonSerializer.Serialize(new
             {
                 id = 2,
-                action = "importSource",
-                args = new { projectName, programName, sourcePath, s7pPath = s7pPath ?? "" }
+                method = "importSource",
+                @params = new { project = projectName, program = programName, sourcePath, s7pPath = s7pPath ?? "" }
             });
 
             var responseLine = ComHelperProcess.RunComHelperMulti(comHelperExe, ensureCmd, importCmd);
@@ -195,15 +195,15 @@ public static class Step7ComImporter
             var ensureCmd = JsonSerializer.Serialize(new
             {
                 id = 1,
-                action = "ensureProject",
-                args = new { projectName, s7pPath = s7pPath ?? "" }
+                method = "ensureProject",
+                @params = new { projectName, s7pPath = s7pPath ?? "" }
             });
 
             var importCmd = JsonSerializer.Serialize(new
             {
                 id = 2,
-                action = "importSymbolTable",
-                args = new { projectName, programName, symbolPath, s7pPath = s7pPath ?? "" }
+                method = "importSymbolTable",
+                @params = new { project = projectName, program = programName, symbolPath, s7pPath = s7pPath ?? "" }
             });
 
             var responseLine = ComHelperProcess.RunComHelperMulti(comHelperExe, ensureCmd, importCmd);

@@ -57,7 +57,7 @@ public static class Step7ComQuery
                     // Entries that carry an error are dropped rather than failing the whole list.
                     if (proj.TryGetProperty("error", out _)) continue;
                     var name = proj.TryGetProperty("name", out var nEl) ? nEl.GetString() ?? "" : "";
-                    var path = proj.TryGetProperty("path", out var pEl) ? pEl.GetString() ?? "" : "";
+                    var path = proj.TryGetProperty("logPath", out var pEl) ? pEl.GetString() ?? "" : "";
                     projects.Add(new { name, path });
                 }
             }
@@ -293,7 +293,7 @@ public static class Step7ComQuery
             {
                 id = 1,
                 method = "openProject",
-                parameters = new { path = s7pPath }
+                @params = new { path = s7pPath }
             });
 
             var output = ComHelperProcess.RunComHelper(helperExe, request);
@@ -349,8 +349,8 @@ public static class Step7ComQuery
 
             // GetBoolean throws if the value is not a JSON boolean. The outer catch then turns
             // that into a failed result.
-            var success = result.TryGetProperty("success", out var successEl) && successEl.GetBoolean();
-            var projectName = result.TryGetProperty("projectName", out var nameEl)
+            var success = result.TryGetProperty("opened", out var successEl) && successEl.GetBoolean();
+            var projectName = result.TryGetProperty("name", out var nameEl)
                 ? nameEl.GetString() ?? Path.GetFileNameWithoutExtension(s7pPath)
                 : Path.GetFileNameWithoutExtension(s7pPath);
             var method = result.TryGetProperty("method", out var methodEl)
@@ -358,7 +358,7 @@ public static class Step7ComQuery
                 : "Step7ComHelper";
             var alreadyOpen = result.TryGetProperty("alreadyOpen", out var alreadyEl) && alreadyEl.GetBoolean();
             var attachedToRunning = result.TryGetProperty("attachedToRunning", out var attachedEl) && attachedEl.GetBoolean();
-            var warning = result.TryGetProperty("warning", out var warningEl) ? warningEl.GetString() ?? "" : "";
+            var warning = result.TryGetProperty("note", out var warningEl) ? warningEl.GetString() ?? "" : "";
             var error = result.TryGetProperty("error", out var resultErrEl) ? resultErrEl.GetString() ?? "" : "";
 
             return new

@@ -89,7 +89,7 @@ public static class BlockExportHandler
                     // Each progress line is a single JSON object on stdout, and it is flushed at
                     // once so a reader sees it while the batch is still running. The percentage
                     // uses integer division: block 1 of 3 gives 33 and block 3 of 3 gives 100.
-                    Console.WriteLine(JsonSerializer.Serialize(new { type = "progress", data = new { message = $"COM: {name} ({i}/{total})", pct = i * 100 / total } }));
+                    Console.WriteLine(JsonSerializer.Serialize(new { method = "progress", @params = new { message = $"COM: {name} ({i}/{total})", percent = i * 100 / total } }));
                     Console.Out.Flush();
                     try
                     {

@@ -335,7 +335,7 @@ public static class ProjectHandler
         {
             return new
             {
-                ensured = false,
+                success = false,
                 managerRunning = false,
                 error = "SIMATIC Manager is not running. Please start SIMATIC Manager first. COM automation requires a running SIMATIC Manager instance."
             };
@@ -367,7 +367,7 @@ public static class ProjectHandler
                     {
                         return new
                         {
-                            ensured = true,
+                            success = true,
                             managerRunning = true,
                             projectOpen = true,
                             name = projName
@@ -384,7 +384,7 @@ public static class ProjectHandler
                 // could not be read.
                 return new
                 {
-                    ensured = false,
+                    success = false,
                     managerRunning = true,
                     projectOpen = false,
                     openProjectCount = count,
@@ -396,7 +396,7 @@ public static class ProjectHandler
             {
                 return new
                 {
-                    ensured = false,
+                    success = false,
                     managerRunning = true,
                     projectOpen = false,
                     error = $"Project '{projectName}' not open and .s7p file not found: {s7pPath}"
@@ -412,10 +412,10 @@ public static class ProjectHandler
                 string openedName = openedProj.Name;
                 return new
                 {
-                    ensured = true,
+                    success = true,
                     managerRunning = true,
                     projectOpen = true,
-                    opened = true,
+                    wasOpened = true,
                     name = openedName
                 };
             }
@@ -428,10 +428,10 @@ public static class ProjectHandler
                     string openedName = openedProj.Name;
                     return new
                     {
-                        ensured = true,
+                        success = true,
                         managerRunning = true,
                         projectOpen = true,
-                        opened = true,
+                        wasOpened = true,
                         name = openedName
                     };
                 }
@@ -439,7 +439,7 @@ public static class ProjectHandler
                 {
                     return new
                     {
-                        ensured = false,
+                        success = false,
                         managerRunning = true,
                         projectOpen = false,
                         error = $"Failed to open project in SIMATIC Manager. Add: {ex.Message} | Open: {ex2.Message}"
