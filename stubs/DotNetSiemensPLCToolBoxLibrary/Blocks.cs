@@ -25,7 +25,6 @@ namespace DotNetSiemensPLCToolBoxLibrary.DataTypes.Blocks
         public Block? Block { get; set; }
     }
 
-    [JsonDerivedType(typeof(Block), "Block")]
     [JsonDerivedType(typeof(S7Block), "S7Block")]
     [JsonDerivedType(typeof(S7FunctionBlock), "S7FunctionBlock")]
     [JsonDerivedType(typeof(S7VATBlock), "S7VATBlock")]

@@ -11,7 +11,6 @@ namespace DotNetSiemensPLCToolBoxLibrary.DataTypes.Hardware
         public List<MasterSystemNode> Children { get; set; } = new();
     }
 
-    [JsonDerivedType(typeof(MasterSystemNode), "Node")]
     [JsonDerivedType(typeof(ProfibusNode), "ProfibusNode")]
     public class MasterSystemNode
     {

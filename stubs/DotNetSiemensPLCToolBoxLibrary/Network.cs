@@ -11,7 +11,6 @@ public enum NetworkType
     Profibus,
 }
 
-[JsonDerivedType(typeof(NetworkInterface), "Interface")]
 [JsonDerivedType(typeof(EthernetNetworkInterface), "Ethernet")]
 [JsonDerivedType(typeof(MpiProfiBusNetworkInterface), "MpiProfibus")]
 public class NetworkInterface

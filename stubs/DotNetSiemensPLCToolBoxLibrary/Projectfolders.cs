@@ -16,7 +16,6 @@ namespace DotNetSiemensPLCToolBoxLibrary.DataTypes.Projectfolders
     }
 
     /// <summary>A folder of the project tree. In the description, "$type" names its kind.</summary>
-    [JsonDerivedType(typeof(ProjectFolder), "Folder")]
     [JsonDerivedType(typeof(StationConfigurationFolder), "Station")]
     [JsonDerivedType(typeof(CPUFolder), "CPU")]
     [JsonDerivedType(typeof(CPFolder), "CP")]
