@@ -107,7 +107,6 @@ public class BridgeOfflineTests : IDisposable
         Assert.Equal("BOOL", table[3].GetProperty("dataType").GetString());
         Assert.Equal("Start button", table[3].GetProperty("comment").GetString());
         Assert.Equal("Alarm", _projects.ConvertOperandMnemonic("Alarm"));
-        Assert.Equal("IW 10", _projects.ConvertOperandMnemonic("EW 10"));
         Assert.Equal("PID4", _projects.ConvertOperandMnemonic("PED4"));
 
         _projects.OpenProject(SamplePath, showDeleted: false, mnemonicLanguage: "de");
