@@ -71,19 +71,21 @@ public class CompileLogParserTests : IDisposable
     [Fact]
     public void CompileLog_ReadsOnlyNewAndChangedLogFiles()
     {
+        // A project folder whose name holds "temp" is still walked into its subfolders.
+        var project = Path.Combine(_dir, "Temperature");
         var before = DateTime.UtcNow.AddMinutes(-10);
-        File.SetLastWriteTimeUtc(Write("old.log", "old content"), before);
-        var changed = Write("changed.log", "changed content");
+        File.SetLastWriteTimeUtc(Write(Path.Combine("Temperature", "old.log"), "old content"), before);
+        var changed = Write(Path.Combine("Temperature", "changed.log"), "changed content");
         File.SetLastWriteTimeUtc(changed, before);
-        Write("notes.txt", "not a log");
-        var dirs = CompileLogParser.GetCompileLogDirs(_dir);
-        Assert.Contains(_dir, dirs);
+        Write(Path.Combine("Temperature", "notes.txt"), "not a log");
+        var dirs = CompileLogParser.GetCompileLogDirs(project);
+        Assert.Contains(project, dirs);
 
-        var snapshot = CompileLogParser.SnapshotLogFiles(new List<string> { _dir });
+        var snapshot = CompileLogParser.SnapshotLogFiles(new List<string> { project });
         File.SetLastWriteTimeUtc(changed, DateTime.UtcNow);
-        Write(Path.Combine("sub", "new.err"), "new error");
+        Write(Path.Combine("Temperature", "sub", "new.err"), "new error");
 
-        var log = CompileLogParser.ReadCompileLog(new List<string> { _dir }, snapshot);
+        var log = CompileLogParser.ReadCompileLog(new List<string> { project }, snapshot);
 
         Assert.Contains("changed content", log);
         Assert.Contains("new error", log);

@@ -70,9 +70,9 @@ public static class BlockImportHandler
             catch (Exception retryEx) when (retryEx.Message.Contains("already exists", StringComparison.OrdinalIgnoreCase))
             {
                 // Add does NOT overwrite — it errors "<name> already exists".
-                // Because we cannot rely on removing by name (the container may hold the
-                // source under a name differing from the file), remove ALL sources in the
-                // container and add again.
+                // Because we cannot rely on removing by name alone (the container may hold the
+                // source under the file's full name, extension included), remove the sources named
+                // either way and add again. Other sources in the container are kept.
                 try
                 {
                     // Counting down from Count to 1 keeps the remaining indexes valid while items
@@ -80,7 +80,13 @@ public static class BlockImportHandler
                     // the retried Add reports any leftover clash.
                     for (int i2 = (int)sourcesContainer.Count; i2 >= 1; i2--)
                     {
-                        try { sourcesContainer.Remove(i2); } catch { }
+                        try
+                        {
+                            string existingName = ((string)sourcesContainer.Item(i2).Name).Trim();
+                            if (existingName.Equals(blockName, StringComparison.OrdinalIgnoreCase) || existingName.Equals(Path.GetFileName(sourcePath), StringComparison.OrdinalIgnoreCase))
+                                sourcesContainer.Remove(i2);
+                        }
+                        catch { }
                     }
                     sourcesContainer.Add(blockName, 65, sourcePath);
                 }

@@ -100,10 +100,10 @@ public static class CompileLogParser
                 continue;
             try
             {
-                // Any path containing "Temp", such as the user temp folder, is scanned at top
-                // level only; other folders are walked recursively. ReadCompileLog must use the
-                // same rule so both scans see the same files.
-                var searchOption = dir.Contains("Temp", StringComparison.OrdinalIgnoreCase)
+                // The user temp folder is scanned at top level only; other folders, the project
+                // folder among them, are walked recursively. ReadCompileLog must use the same rule
+                // so both scans see the same files.
+                var searchOption = Path.TrimEndingDirectorySeparator(dir).Equals(Path.TrimEndingDirectorySeparator(Path.GetTempPath()), StringComparison.OrdinalIgnoreCase)
                     ? SearchOption.TopDirectoryOnly
                     : SearchOption.AllDirectories;
                 foreach (var pattern in new[] { "*.log", "*.err" })
@@ -124,7 +124,7 @@ public static class CompileLogParser
 
     /// <summary>
     /// Reads the .log and .err files created or modified since the given pre-import snapshot.
-    /// Scans subdirectories except in Temp directories. Returns concatenated content from all matching log files.
+    /// Scans subdirectories except in the user temp folder. Returns concatenated content from all matching log files.
     /// </summary>
     public static string ReadCompileLog(List<string> dirs, Dictionary<string, DateTime> preSnapshot)
     {
@@ -135,7 +135,7 @@ public static class CompileLogParser
                 continue;
             try
             {
-                var searchOption = dir.Contains("Temp", StringComparison.OrdinalIgnoreCase)
+                var searchOption = Path.TrimEndingDirectorySeparator(dir).Equals(Path.TrimEndingDirectorySeparator(Path.GetTempPath()), StringComparison.OrdinalIgnoreCase)
                     ? SearchOption.TopDirectoryOnly
                     : SearchOption.AllDirectories;
                 foreach (var pattern in new[] { "*.log", "*.err" })
