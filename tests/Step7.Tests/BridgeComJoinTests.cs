@@ -37,6 +37,23 @@ public class BridgeComJoinTests
     }
 
     [Fact]
+    public void HelperGoneAfterTheFirstRequest_ComesBackAsAnErrorReply()
+    {
+        var helper = ComHelperProcess.FindComHelperExe()!;
+        const string quit = """{"id":1,"method":"quit"}""";
+        const string generate = """{"id":2,"method":"generateBatch","params":{"project":"Sample","program":"S7 Program(1)","blocks":[]}}""";
+
+        foreach (var reply in new[]
+        {
+            ComHelperProcess.RunComHelperMulti(helper, quit, generate),
+            ComHelperProcess.RunComHelperMultiWithProgress(helper, quit, generate, null),
+        })
+        {
+            Assert.StartsWith("Step7ComHelper failed", JsonDocument.Parse(reply).RootElement.GetProperty("error").GetString());
+        }
+    }
+
+    [Fact]
     public void ExporterAndImporterRequests_ReachTheHelpersHandlers()
     {
         var folder = Directory.CreateTempSubdirectory("s7join_").FullName;

@@ -171,8 +171,16 @@ public static class ComHelperProcess
         }
 
         // ensureOpen succeeded — send the second request.
-        process.StandardInput.WriteLine(secondRequest);
-        process.StandardInput.Flush();
+        try
+        {
+            process.StandardInput.WriteLine(secondRequest);
+            process.StandardInput.Flush();
+        }
+        catch (Exception ex)
+        {
+            process.WaitForExit(2000);
+            return JsonSerializer.Serialize(new { error = $"{DescribeFailure(process, stderr, ready)} stdin error: {ex.Message}" });
+        }
         var response = process.StandardOutput.ReadLine();
 
         try
@@ -183,7 +191,12 @@ public static class ComHelperProcess
         catch { }
         process.WaitForExit(15000);
 
-        return response!;
+        if (response is null)
+        {
+            return JsonSerializer.Serialize(new { error = DescribeFailure(process, stderr, ready) });
+        }
+
+        return response;
     }
 
     /// <summary>
@@ -247,8 +260,16 @@ public static class ComHelperProcess
         }
 
         // ensureOpen succeeded — send the second request.
-        process.StandardInput.WriteLine(secondRequest);
-        process.StandardInput.Flush();
+        try
+        {
+            process.StandardInput.WriteLine(secondRequest);
+            process.StandardInput.Flush();
+        }
+        catch (Exception ex)
+        {
+            process.WaitForExit(2000);
+            return JsonSerializer.Serialize(new { error = $"{DescribeFailure(process, stderr, ready)} stdin error: {ex.Message}" });
+        }
 
         // Read response lines, draining progress lines via callback.
         string? response = null;
@@ -289,7 +310,12 @@ public static class ComHelperProcess
         catch { }
         process.WaitForExit(15000);
 
-        return response!;
+        if (response is null)
+        {
+            return JsonSerializer.Serialize(new { error = DescribeFailure(process, stderr, ready) });
+        }
+
+        return response;
     }
 
     public static string? FindComHelperExe()
@@ -385,7 +411,9 @@ public static class ComHelperProcess
         {
             // The process name is given without ".exe". Any error while listing processes is
             // reported as not running.
-            return Process.GetProcessesByName("s7tgtopx").Length > 0;
+            var processes = Process.GetProcessesByName("s7tgtopx");
+            foreach (var process in processes) process.Dispose();
+            return processes.Length > 0;
         }
         catch
         {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Step7Bridge.Handlers.ComApi;
@@ -188,8 +189,8 @@ public static class Step7ComQuery
                 };
             }
 
-            // The old instance is gone, so the launch below proceeds as a fresh start.
-            wasRunning = false;
+            // The old instance is gone. wasRunning stays true, so the launch below is reported as
+            // a restart.
         }
 
         try
@@ -200,7 +201,7 @@ public static class Step7ComQuery
                 Arguments = "\"" + s7pPath + "\"",
                 UseShellExecute = true,
                 WorkingDirectory = Path.GetDirectoryName(simaticExe) ?? installPath
-            });
+            })?.Dispose();
 
             launched = !wasRunning;
         }
@@ -419,6 +420,7 @@ public static class Step7ComQuery
             // exited is ignored, and the wait below decides the outcome.
             try { process.CloseMainWindow(); }
             catch { }
+            process.Dispose();
         }
 
         // Holds the start time, not an end time. The loop runs while the elapsed time is below the
@@ -442,21 +444,28 @@ public static class Step7ComQuery
 
         try
         {
-            return Process.GetProcessesByName("s7tgtopx")
-                .Any(process =>
+            var processes = Process.GetProcessesByName("s7tgtopx");
+            try
+            {
+                return processes.Any(process =>
                 {
                     try
                     {
-                        // The match is a case-insensitive substring test on the file name without
-                        // its extension. A project "Line1" also matches a title that contains
-                        // "Line10".
-                        return process.MainWindowTitle.Contains(projectName, StringComparison.OrdinalIgnoreCase);
+                        // The match is a case-insensitive test on the file name without its
+                        // extension as a whole name. A project "Line1" does not match a title
+                        // that contains "Line10".
+                        return Regex.IsMatch(process.MainWindowTitle, $@"(?<!\w){Regex.Escape(projectName)}(?!\w)", RegexOptions.IgnoreCase);
                     }
                     catch
                     {
                         return false;
                     }
                 });
+            }
+            finally
+            {
+                foreach (var process in processes) process.Dispose();
+            }
         }
         catch
         {
