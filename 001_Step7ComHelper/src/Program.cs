@@ -7,12 +7,12 @@ class Program
 {
     static void Main(string[] args)
     {
-        var SimaticClsid = new Guid("9a853acf-ba8e-11d1-bad8-0060086a411d");
+        var simaticClsid = new Guid("9a853acf-ba8e-11d1-bad8-0060086a411d");
 
         // Run on STA thread for COM
         var staThread = new Thread(() =>
         {
-            ProcessCommands(SimaticClsid);
+            ProcessCommands(simaticClsid);
         });
         // The apartment state must be set before Start; setting it on a running thread throws.
         staThread.TrySetApartmentState(ApartmentState.STA);

@@ -107,8 +107,7 @@ public static class BlockExportHandler
                         Directory.CreateDirectory(blockExportDir);
                         var expectedFile = Path.Combine(blockExportDir, name + ".awl");
 
-                        dynamic blkDyn = block;
-                        blkDyn.GenerateSource(expectedFile, 1);
+                        block.GenerateSource(expectedFile, 1);
 
                         // The expected path is tried first. If that file is missing, any .awl file
                         // is taken, and failing that, any file at all. Only the first file
@@ -182,28 +181,28 @@ public static class BlockExportHandler
             var explore = new Dictionary<string, object?>();
             // Each property is read in its own try. A property that fails adds a "_err" key and
             // the remaining properties are still reported.
-            try { explore["Name"] = (string)((dynamic)container).Name; } catch (Exception ex) { explore["Name_err"] = ex.Message; }
-            try { explore["LogPath"] = (string)((dynamic)container).LogPath; } catch (Exception ex) { explore["LogPath_err"] = ex.Message; }
-            try { explore["Count"] = (int)((dynamic)container).Count; } catch (Exception ex) { explore["Count_err"] = ex.Message; }
+            try { explore["Name"] = (string)container.Name; } catch (Exception ex) { explore["Name_err"] = ex.Message; }
+            try { explore["LogPath"] = (string)container.LogPath; } catch (Exception ex) { explore["LogPath_err"] = ex.Message; }
+            try { explore["Count"] = (int)container.Count; } catch (Exception ex) { explore["Count_err"] = ex.Message; }
 
             // Explore indexed items
             var items = new List<object?>();
             try
             {
-                var cnt = (int)((dynamic)container).Count;
+                var cnt = (int)container.Count;
                 // Item indexes are 1-based here, and at most 30 items are listed.
                 for (int i = 1; i <= Math.Min(cnt, 30); i++)
                 {
                     try
                     {
-                        var blk = ((dynamic)container).Item(i);
+                        var blk = container.Item(i);
                         var info = new Dictionary<string, object?>();
-                        try { info["Name"] = (string)((dynamic)blk).Name; } catch (Exception ex) { info["Name_err"] = ex.Message; }
+                        try { info["Name"] = (string)blk.Name; } catch (Exception ex) { info["Name_err"] = ex.Message; }
                         // Failures on these optional properties are left out of the output without
                         // any error key.
-                        try { info["LogPath"] = (string)((dynamic)blk).LogPath; } catch { }
-                        try { info["BlockType"] = (int)((dynamic)blk).BlockType; } catch { }
-                        try { info["BlockNumber"] = (int)((dynamic)blk).BlockNumber; } catch { }
+                        try { info["LogPath"] = (string)blk.LogPath; } catch { }
+                        try { info["BlockType"] = (int)blk.BlockType; } catch { }
+                        try { info["BlockNumber"] = (int)blk.BlockNumber; } catch { }
                         items.Add(info);
                     }
                     catch (Exception ex)
@@ -222,22 +221,22 @@ public static class BlockExportHandler
             var nextItems = new List<object?>();
             try
             {
-                var cursor = ((dynamic)container).Next;
+                var cursor = container.Next;
                 var cnt = 0;
                 // The counter limits the walk to 30 cursors. It also ends a Next chain that never
                 // returns null.
                 while (cursor != null && cnt++ < 30)
                 {
                     var cursorInfo = new Dictionary<string, object?>();
-                    try { cursorInfo["Name"] = (string)((dynamic)cursor).Name; } catch (Exception ex) { cursorInfo["Name_err"] = ex.Message; }
-                    try { cursorInfo["LogPath"] = (string)((dynamic)cursor).LogPath; } catch { }
-                    try { cursorInfo["Count"] = (int)((dynamic)cursor).Count; } catch (Exception ex) { cursorInfo["Count_err"] = ex.Message; }
+                    try { cursorInfo["Name"] = (string)cursor.Name; } catch (Exception ex) { cursorInfo["Name_err"] = ex.Message; }
+                    try { cursorInfo["LogPath"] = (string)cursor.LogPath; } catch { }
+                    try { cursorInfo["Count"] = (int)cursor.Count; } catch (Exception ex) { cursorInfo["Count_err"] = ex.Message; }
                     nextItems.Add(cursorInfo);
 
                     // SubItems
                     try
                     {
-                        var subCount = (int)((dynamic)cursor).Count;
+                        var subCount = (int)cursor.Count;
                         var subItems = new List<object?>();
                         // Sub-items are 1-based and capped at 20. An item that fails is skipped
                         // without any record.
@@ -245,12 +244,12 @@ public static class BlockExportHandler
                         {
                             try
                             {
-                                var subBlk = ((dynamic)cursor).Item(i);
+                                var subBlk = cursor.Item(i);
                                 var subInfo = new Dictionary<string, object?>();
-                                try { subInfo["Name"] = (string)((dynamic)subBlk).Name; } catch (Exception ex) { subInfo["Name_err"] = ex.Message; }
-                                try { subInfo["LogPath"] = (string)((dynamic)subBlk).LogPath; } catch { }
-                                try { subInfo["BlockType"] = (int)((dynamic)subBlk).BlockType; } catch { }
-                                try { subInfo["BlockNumber"] = (int)((dynamic)subBlk).BlockNumber; } catch { }
+                                try { subInfo["Name"] = (string)subBlk.Name; } catch (Exception ex) { subInfo["Name_err"] = ex.Message; }
+                                try { subInfo["LogPath"] = (string)subBlk.LogPath; } catch { }
+                                try { subInfo["BlockType"] = (int)subBlk.BlockType; } catch { }
+                                try { subInfo["BlockNumber"] = (int)subBlk.BlockNumber; } catch { }
                                 subItems.Add(subInfo);
                             }
                             catch { }
@@ -268,7 +267,7 @@ public static class BlockExportHandler
                         // every file it writes is listed.
                         try
                         {
-                            ((dynamic)cursor).GenerateSource(itemDir, 1);
+                            cursor.GenerateSource(itemDir, 1);
                             var itemFiles = Directory.GetFiles(itemDir);
                             cursorInfo["GenSrc_files"] = itemFiles.Select(f => Path.GetFileName(f)).ToArray();
                             if (itemFiles.Length > 0)
@@ -291,7 +290,7 @@ public static class BlockExportHandler
 
                     // If Next cannot be read, the walk stops and the items gathered so far are
                     // kept, instead of the whole walk failing.
-                    try { cursor = ((dynamic)cursor).Next; } catch { break; }
+                    try { cursor = cursor.Next; } catch { break; }
                 }
             }
             catch (Exception ex)
@@ -308,7 +307,7 @@ public static class BlockExportHandler
                 Directory.CreateDirectory(tempDir);
                 try
                 {
-                    ((dynamic)container).GenerateSource(tempDir, 1);
+                    container.GenerateSource(tempDir, 1);
                     var files = Directory.GetFiles(tempDir);
                     explore["GenerateSource_files"] = files.Select(f => Path.GetFileName(f)).ToArray();
                     explore["GenerateSource_count"] = files.Length;
@@ -358,7 +357,7 @@ public static class BlockExportHandler
             // The block is first asked to write to a file named after itself. The fallbacks below
             // cover output that lands under another name.
             var expectedFile = Path.Combine(tempSrcDir, blockName + ".awl");
-            ((dynamic)block).GenerateSource(expectedFile, 1);
+            block.GenerateSource(expectedFile, 1);
             if (File.Exists(expectedFile))
             {
                 var result = File.ReadAllText(expectedFile);
@@ -397,7 +396,7 @@ public static class BlockExportHandler
         Directory.CreateDirectory(tempSrcDir);
         try
         {
-            ((dynamic)container).GenerateSource(tempSrcDir, 1);
+            container.GenerateSource(tempSrcDir, 1);
             var results = new List<object>();
             // Every file in the folder is returned, not only .awl files. Each block name is the
             // file name without its extension.

@@ -164,12 +164,12 @@ public static class ExploreHandler
             var program = ComNavigation.FindProgram(project, programName);
             if (program == null) return new { success = false, error = $"Program not found: {programName}" };
 
-            var l1 = new List<string>();
+            var level1 = new List<string>();
             dynamic next = program.Next;
             // Here Next is read as a collection with Count and Item. If it throws, the outer catch
             // returns success=false with a stack trace.
             int progCount = next.Count;
-            l1.Add($"program.Next.Count={progCount}");
+            level1.Add($"program.Next.Count={progCount}");
 
             dynamic? sourcesItem = null;
 
@@ -177,7 +177,7 @@ public static class ExploreHandler
             {
                 var item = next.Item(i);
                 string name = item.Name;
-                l1.Add($"level1[{i}].Name={name}");
+                level1.Add($"level1[{i}].Name={name}");
                 if (name.Equals("Sources", StringComparison.OrdinalIgnoreCase) ||
                     name.Equals("Quellen", StringComparison.OrdinalIgnoreCase))
                 {
@@ -187,31 +187,31 @@ public static class ExploreHandler
             }
 
             if (sourcesItem == null)
-                return new { success = false, error = "Sources item not found", level1 = l1 };
+                return new { success = false, error = "Sources item not found", level1 };
 
-            var l2 = new List<string>();
-            try { l2.Add($"sourcesItem.Name={sourcesItem.Name}"); } catch (Exception ex) { l2.Add("sourcesItem.Name err: " + ex.Message); }
-            try { l2.Add($"sourcesItem.Type={sourcesItem.Type}"); } catch { }
-            try { l2.Add($"sourcesItem.TypeName={sourcesItem.TypeName}"); } catch { }
-            try { l2.Add($"sourcesItem.Count={sourcesItem.Count}"); } catch (Exception ex) { l2.Add("sourcesItem.Count err: " + ex.Message); }
+            var level2 = new List<string>();
+            try { level2.Add($"sourcesItem.Name={sourcesItem.Name}"); } catch (Exception ex) { level2.Add("sourcesItem.Name err: " + ex.Message); }
+            try { level2.Add($"sourcesItem.Type={sourcesItem.Type}"); } catch { }
+            try { level2.Add($"sourcesItem.TypeName={sourcesItem.TypeName}"); } catch { }
+            try { level2.Add($"sourcesItem.Count={sourcesItem.Count}"); } catch (Exception ex) { level2.Add("sourcesItem.Count err: " + ex.Message); }
 
             dynamic? inner = null;
             try
             {
                 inner = sourcesItem.Next;
-                l2.Add("sourcesItem.Next OK");
+                level2.Add("sourcesItem.Next OK");
             }
             catch (Exception ex)
             {
-                l2.Add("sourcesItem.Next err: " + ex.Message);
+                level2.Add("sourcesItem.Next err: " + ex.Message);
             }
 
-            var l3 = new List<string>();
+            var level3 = new List<string>();
             if (inner != null)
             {
-                try { l3.Add($"inner.Count={inner.Count}"); } catch (Exception ex) { l3.Add("inner.Count err: " + ex.Message); }
-                try { l3.Add($"inner.Name={inner.Name}"); } catch { }
-                try { l3.Add($"inner.Type={inner.Type}"); } catch { }
+                try { level3.Add($"inner.Count={inner.Count}"); } catch (Exception ex) { level3.Add("inner.Count err: " + ex.Message); }
+                try { level3.Add($"inner.Name={inner.Name}"); } catch { }
+                try { level3.Add($"inner.Type={inner.Type}"); } catch { }
 
                 int ic = 0;
                 // ic stays 0 if Count throws, which skips the loop.
@@ -226,18 +226,18 @@ public static class ExploreHandler
                         // part.
                         string itemType = "";
                         try { itemType = $", Type={itemI.Type}"; } catch { }
-                        l3.Add($"inner[{i}]: Name={itemName}{itemType}");
+                        level3.Add($"inner[{i}]: Name={itemName}{itemType}");
                     }
                     catch (Exception ex)
                     {
-                        l3.Add($"inner[{i}] err: {ex.Message}");
+                        level3.Add($"inner[{i}] err: {ex.Message}");
                     }
                 }
-                return new { success = true, level1 = l1, level2 = l2, level3 = l3 };
+                return new { success = true, level1, level2, level3 };
             }
 
             // Here level3 is a string instead of a list, so callers must handle both shapes.
-            return new { success = true, level1 = l1, level2 = l2, level3 = "inner is null" };
+            return new { success = true, level1, level2, level3 = "inner is null" };
         }
         catch (Exception ex)
         {

@@ -76,8 +76,7 @@ public static class ProjectHandler
         {
             // With throwOnError false, an unregistered CLSID yields null rather than an exception.
             // The catch covers any other lookup failure.
-            var _ = Type.GetTypeFromCLSID(simaticClsid, throwOnError: false);
-            result["clsidRegistered"] = _ != null;
+            result["clsidRegistered"] = Type.GetTypeFromCLSID(simaticClsid, throwOnError: false) != null;
         }
         catch
         {

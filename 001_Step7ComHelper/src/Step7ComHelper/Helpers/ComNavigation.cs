@@ -253,9 +253,9 @@ public static class ComNavigation
                         {
                             // Returns the container behind the folder's .Next, even if that is
                             // null. The folder itself is returned only when .Next throws.
-                            var next2 = child.Next;
+                            var sourcesNext = child.Next;
                             diag.Add($"found '{cName}' at index {i}, .Next OK");
-                            return (next2, string.Join("; ", diag));
+                            return (sourcesNext, string.Join("; ", diag));
                         }
                         catch
                         {
@@ -298,9 +298,9 @@ public static class ComNavigation
                                 {
                                     try
                                     {
-                                        var next3 = item.Next;
+                                        var sourcesNext = item.Next;
                                         diag.Add($"found '{iName}' nested under '{child.Name}' at [{i}][{j}]");
-                                        return (next3, string.Join("; ", diag));
+                                        return (sourcesNext, string.Join("; ", diag));
                                     }
                                     catch
                                     {
