@@ -167,12 +167,12 @@ public class ProjectHandler : IDisposable
         return new { blocks };
     }
 
-    // GetProgramFolders returns all programm folders of the loaded Step 7 V5 project
     public void EnsureProject()
     {
         if (_project == null) throw new InvalidOperationException("No project is open");
     }
 
+    // GetProgramFolders returns all programm folders of the loaded Step 7 V5 project
     public List<IProjectFolder> GetProgramFolders()
     {
         if (_project == null) return new();
@@ -307,25 +307,25 @@ public class ProjectHandler : IDisposable
 
                 foreach (Match m in blockKeywordRx.Matches(code))
                 {
-                    var raw = m.Groups[1].Value.Trim();  // quoted name
-                    var raw2 = m.Groups[2].Value.Trim(); // unquoted name
+                    var quotedName = m.Groups[1].Value.Trim();
+                    var unquotedName = m.Groups[2].Value.Trim();
 
                     string? blockKey = null;
 
                     // First: try to parse the unquoted name in classic form (FB10, DB10, FC3)
-                    if (!string.IsNullOrEmpty(raw2))
+                    if (!string.IsNullOrEmpty(unquotedName))
                     {
                         // An unquoted classic name wins. A quoted name is used only through the
                         // symbol map, so a quoted "FB10" with no symbol entry yields no key.
-                        var real2 = Regex.Replace(raw2, @"\s+", "").ToUpper();
-                        if (Regex.IsMatch(real2, @"^(FB|FC|DB)\d+$"))
-                            blockKey = real2;
+                        var unquotedReal = Regex.Replace(unquotedName, @"\s+", "").ToUpper();
+                        if (Regex.IsMatch(unquotedReal, @"^(FB|FC|DB)\d+$"))
+                            blockKey = unquotedReal;
                     }
 
-                    // Second: check if raw (quoted) is a symbol name that maps to a real block
-                    if (blockKey == null && !string.IsNullOrEmpty(raw))
+                    // Second: check if the quoted name is a symbol name that maps to a real block
+                    if (blockKey == null && !string.IsNullOrEmpty(quotedName))
                     {
-                        if (symbolToReal.TryGetValue(raw, out var mapped))
+                        if (symbolToReal.TryGetValue(quotedName, out var mapped))
                             blockKey = mapped;
                     }
 

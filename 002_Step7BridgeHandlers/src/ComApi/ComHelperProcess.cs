@@ -17,11 +17,11 @@ public static class ComHelperProcess
         // A path ending in .exe is treated as the apphost and started directly. Anything else is
         // taken as a managed dll and run through the x86 dotnet host, so the helper stays 32-bit.
         // The working directory is the helper's own folder.
-        var isRelease = helperPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+        var isApphost = helperPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
         return new ProcessStartInfo
         {
-            FileName         = isRelease ? helperPath : FindX86Dotnet(),
-            Arguments        = isRelease ? string.Empty : $"\"{helperPath}\"",
+            FileName         = isApphost ? helperPath : FindX86Dotnet(),
+            Arguments        = isApphost ? string.Empty : $"\"{helperPath}\"",
             UseShellExecute  = false,
             RedirectStandardInput  = true,
             RedirectStandardOutput = true,

@@ -25,11 +25,11 @@ public static class Step7ComQuery
         // Only this path reports success = false. Every later failure returns success = true with
         // an empty list and an error text, so callers must check the error field.
         if (!ComHelperProcess.IsSimaticManagerRunning())
-            return new { success = false, projects = (object[])Array.Empty<object>() };
+            return new { success = false, projects = Array.Empty<object>() };
 
         var helperExe = ComHelperProcess.FindComHelperExe();
         if (!File.Exists(helperExe))
-            return new { success = true, projects = (object[])Array.Empty<object>(), error = "Step7ComHelper not found at: " + helperExe };
+            return new { success = true, projects = Array.Empty<object>(), error = "Step7ComHelper not found at: " + helperExe };
 
         try
         {
@@ -37,7 +37,7 @@ public static class Step7ComQuery
             var output  = ComHelperProcess.RunComHelper(helperExe, request);
 
             if (output is null)
-                return new { success = true, projects = (object[])Array.Empty<object>(), error = "No output from Step7ComHelper" };
+                return new { success = true, projects = Array.Empty<object>(), error = "No output from Step7ComHelper" };
 
             // Malformed helper output throws here and ends in the catch below, still reported as
             // success = true.
@@ -45,10 +45,10 @@ public static class Step7ComQuery
             var root = doc.RootElement;
 
             if (root.TryGetProperty("error", out var errEl))
-                return new { success = true, projects = (object[])Array.Empty<object>(), error = errEl.ToString() };
+                return new { success = true, projects = Array.Empty<object>(), error = errEl.ToString() };
 
             if (!root.TryGetProperty("result", out var result))
-                return new { success = true, projects = (object[])Array.Empty<object>(), error = "Unexpected response: " + output };
+                return new { success = true, projects = Array.Empty<object>(), error = "Unexpected response: " + output };
 
             var projects = new List<object>();
             if (result.TryGetProperty("projects", out var projsEl) && projsEl.ValueKind == JsonValueKind.Array)
@@ -67,7 +67,7 @@ public static class Step7ComQuery
         }
         catch (Exception ex)
         {
-            return new { success = true, projects = (object[])Array.Empty<object>(), error = ex.Message };
+            return new { success = true, projects = Array.Empty<object>(), error = ex.Message };
         }
     }
 
@@ -350,7 +350,7 @@ public static class Step7ComQuery
 
             // GetBoolean throws if the value is not a JSON boolean. The outer catch then turns
             // that into a failed result.
-            var success = result.TryGetProperty("opened", out var successEl) && successEl.GetBoolean();
+            var success = result.TryGetProperty("opened", out var openedEl) && openedEl.GetBoolean();
             var projectName = result.TryGetProperty("name", out var nameEl)
                 ? nameEl.GetString() ?? Path.GetFileNameWithoutExtension(s7pPath)
                 : Path.GetFileNameWithoutExtension(s7pPath);
@@ -423,10 +423,10 @@ public static class Step7ComQuery
             process.Dispose();
         }
 
-        // Holds the start time, not an end time. The loop runs while the elapsed time is below the
-        // timeout, polling every 500 ms, so 20 seconds gives about 40 checks.
-        var deadline = DateTime.UtcNow;
-        while (DateTime.UtcNow - deadline < timeout)
+        // The loop runs while the elapsed time is below the timeout, polling every 500 ms, so 20
+        // seconds gives about 40 checks.
+        var start = DateTime.UtcNow;
+        while (DateTime.UtcNow - start < timeout)
         {
             if (!ComHelperProcess.IsSimaticManagerRunning())
                 return true;
@@ -476,8 +476,8 @@ public static class Step7ComQuery
     private static bool WaitForProjectVisibleInSimaticManager(string s7pPath, TimeSpan timeout)
     {
         // Start time for a 45-second wait, polled every 500 ms.
-        var deadline = DateTime.UtcNow;
-        while (DateTime.UtcNow - deadline < timeout)
+        var start = DateTime.UtcNow;
+        while (DateTime.UtcNow - start < timeout)
         {
             if (IsProjectVisibleInSimaticManager(s7pPath))
                 return true;
@@ -505,8 +505,8 @@ public static class Step7ComQuery
 
     private static bool WaitForSimaticManager(TimeSpan timeout)
     {
-        var deadline = DateTime.UtcNow;
-        while (DateTime.UtcNow - deadline < timeout)
+        var start = DateTime.UtcNow;
+        while (DateTime.UtcNow - start < timeout)
         {
             if (ComHelperProcess.IsSimaticManagerRunning())
                 return true;
